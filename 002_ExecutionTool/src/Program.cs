@@ -65,7 +65,7 @@ namespace ExecutionTool
 			}
 			else
 			{
-				Helper.LogError(Logger, "Unexpected error happened. --> " + ex, (int)ErrorCode.InternalError);
+				Helper.LogError(Logger, "Unexpected error happened. --> " + ex, ErrorCodes.UnexpectedError);
 			}
 
 			Environment.Exit(-1);
@@ -280,7 +280,7 @@ namespace ExecutionTool
 								throw new StepFaultException(
 									"Connectivity test failed, please check log files for details, fix the problem and re-run the operation.",
 									StepType.TestConnection,
-									(int)ErrorCode.ConnectivityTestFailed,
+									ErrorCodes.UnexpectedTestConnectionError,
 									ex);
 
 							}

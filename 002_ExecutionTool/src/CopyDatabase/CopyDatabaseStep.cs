@@ -11,7 +11,7 @@ namespace ExecutionTool.CopyDatabase
 		private CopyDatabaseStepInfo copyDatabaseStepInfo;
 
 		public CopyDatabaseStep(Profile.Profile profile, ISqlAzureAdapter adapter, LogWriter logger, double? progressHeartbeatInterval = null)
-			: base(profile, isHeartBeatRequired: true, logger: logger, progressHeartbeatInterval: progressHeartbeatInterval)
+			: base(profile, timerBasedProgressCheck: true, logger: logger, progressHeartbeatInterval: progressHeartbeatInterval)
 		{
 			Helper.CheckForNull(adapter, "adapter");
 

@@ -29,8 +29,8 @@ namespace ExecutionTool.CopyOnPremises
         /// <param name="storageAdapter">Storage adapter (to query remote storage)</param>
         /// <param name="onPremisesAdapter">On-Premises adapter (to query on-premises storage and to write to it)</param>
         /// <param name="logger">Used to log messages</param>
-        public CopyOnPremisesStep(Profile.Profile profile, ExportStepInfo exportStepInfo, IStorageAdapter storageAdapter, IOnPremisesAdapter onPremisesAdapter, LogWriter logger = null)
-            : base(profile, isTempDb: true, logger: logger)
+        public CopyOnPremisesStep(Profile profile, ExportStepInfo exportStepInfo, IStorageAdapter storageAdapter, IOnPremisesAdapter onPremisesAdapter, LogWriter logger = null)
+            : base(profile, timerBasedProgressCheck: true, logger: logger)
         {
             Helper.CheckForNull(exportStepInfo, "exportStepInfo");
             Helper.CheckForNull(storageAdapter, "storageAdapter");

@@ -97,7 +97,7 @@ namespace ExecutionTool.CopyOnPremises
 				throw new StepFaultException(
 					string.Format("On-premises location [{0}] doesn't exist.", targetOnPremisesLocation.Location),
 					StepType.TestConnection,
-					(int)ErrorCode.OnPremFileBackupLocationBad);
+					ErrorCodes.CopyingToOnPremisesTestConnectionError);
 			}
 
 			Helper.LogVerbose(logger, string.Format("Tested on-premises location [{0}].", targetOnPremisesLocation.Location));

@@ -30,7 +30,7 @@ namespace ExecutionTool.ImportExport
 		private bool isFinishing;
 
 		public ImportStep(Profile.Profile profile, IStorageAdapter storageAdapter, IImportExportServiceAdatper importExportServiceAdatper, ISqlAzureAdapter sqlAzureAdapter, LogWriter logger, string blobName, ExportStepInfo exportStepInfo, string databaseName = null)
-			: base(profile, isHeartBeatRequired: true, logger: logger)
+			: base(profile, timerBasedProgressCheck: true, logger: logger)
 		{
 			Helper.CheckForNull(storageAdapter, "storageAdapter");
 			Helper.CheckForNull(importExportServiceAdatper, "importExportServiceAdatper");
@@ -45,7 +45,7 @@ namespace ExecutionTool.ImportExport
 
 			this.exportStepInfo = exportStepInfo;
 			this.isRestore = exportStepInfo == null;
-			this.stepType = this.isRestore ? StepType.ImportRestore : StepType.CopyDatabaseToBlob;
+			this.stepType = this.isRestore ? StepType.ImportRestore : StepType.ImportVerification;
 			this.sqlAzureLocation = this.isRestore ? this.Profile.Source : this.Profile.TargetSqlAzureVerification;
 			// With no rename given, the restore reuses the source database name, which the restore
 			// prerequisites require not to exist yet.
@@ -109,7 +109,7 @@ namespace ExecutionTool.ImportExport
 						throw new StepFaultException(
 							string.Format("The specified blob [{0}] doesn't exist.", this.blobUri),
 							StepType.ImportRestore,
-							(int)ErrorCode.ExportPrerequisteFailed);
+							ErrorCodes.ImportExportExportPrerequisiteError);
 					}
 				});
 				prerequisites.Add(taskVerifyBlobExistence);
@@ -126,7 +126,7 @@ namespace ExecutionTool.ImportExport
 								this.databaseName,
 								this.Profile.Source.ServerName),
 							StepType.ImportRestore,
-							(int)ErrorCode.ExportPrerequisteFailed);
+							ErrorCodes.ImportExportExportPrerequisiteError);
 					}
 				});
 				prerequisites.Add(taskDatabaseDoesNotExist);
@@ -149,7 +149,7 @@ namespace ExecutionTool.ImportExport
 								"Failed to find necessary metadata for the specified blob [{0}].",
 								this.blobUri),
 							this.stepType,
-							(int)ErrorCode.ExportPrerequisteFailed);
+							ErrorCodes.ImportExportExportPrerequisiteError);
 					}
 
 					info = new SqlAzureDatabaseInfo(edition, maxSizeInGb + "GB");
@@ -178,7 +178,7 @@ namespace ExecutionTool.ImportExport
 					StepFaultException(
 						"Pre-requisite work failed during export step.",
 						this.stepType,
-						(int)ErrorCode.ExportPrerequisteFailed,
+						ErrorCodes.ImportExportExportPrerequisiteError,
 						ex);
 			}
 
@@ -200,7 +200,7 @@ namespace ExecutionTool.ImportExport
 			return address;
 		}
 
-		private static string BuildBlobUri(AzureStorageLocation targetAzureStorage, string blobAddress)
+		internal static string BuildBlobUri(AzureStorageLocation targetAzureStorage, string blobAddress)
 		{
 			// Small HACK: assume storage account has blob storage.
 			return string.Format("https://{0}.blob.core.windows.net/{1}", targetAzureStorage.StorageAccount, blobAddress);

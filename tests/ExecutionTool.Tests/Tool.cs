@@ -1,0 +1,44 @@
+using System.Diagnostics;
+using System.IO;
+using Microsoft.Practices.EnterpriseLibrary.Common.Configuration.Unity;
+using Microsoft.Practices.ServiceLocation;
+using Microsoft.Practices.Unity;
+
+namespace ExecutionTool.Tests
+{
+    /// <summary>
+    /// Runs the built ExecutionTool.exe under Mono as a user does, and sets up the service locator
+    /// for tests that use the tool's classes in this process.
+    /// </summary>
+    internal static class Tool
+    {
+        public static readonly string ExePath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ExecutionTool.exe");
+
+        public static int Run(string workingDirectory, out string output, params string[] args)
+        {
+            var startInfo = new ProcessStartInfo("mono", "\"" + ExePath + "\" " + string.Join(" ", args))
+            {
+                WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(ExePath),
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+
+            using (var process = Process.Start(startInfo))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                output = process.StandardOutput.ReadToEnd() + error.Result;
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        public static void SetupServiceLocator()
+        {
+            IUnityContainer container = new UnityContainer();
+            var locator = new UnityServiceLocator(container);
+            ServiceLocator.SetLocatorProvider(() => locator);
+            container.AddNewExtension<EnterpriseLibraryCoreExtension>();
+        }
+    }
+}
