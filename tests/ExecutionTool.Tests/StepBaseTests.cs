@@ -47,7 +47,7 @@ namespace ExecutionTool.Tests
             private readonly Func<double> heartbeat;
 
             public HeartbeatStep(Func<double> heartbeat)
-                : base(new Profile.Profile(), true, null, 10)
+                : base(new Profile.Profile(), true, null, 200)
             {
                 this.heartbeat = heartbeat;
             }
