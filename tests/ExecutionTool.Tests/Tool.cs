@@ -14,6 +14,11 @@ namespace ExecutionTool.Tests
     {
         public static readonly string ExePath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ExecutionTool.exe");
 
+        /// <summary>
+        /// The folder of the stand-ins, which holds their profile data file.
+        /// </summary>
+        public static readonly string StubsFolder = Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
+
         public static int Run(string workingDirectory, out string output, params string[] args)
         {
             var startInfo = new ProcessStartInfo("mono", "\"" + ExePath + "\" " + string.Join(" ", args))
