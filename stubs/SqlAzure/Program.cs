@@ -1,7 +1,8 @@
 // Stand-in for SQL Azure servers, run on this machine in place of *.database.windows.net: a TDS
 // server on 127.0.0.1:1433 that keeps its databases in memory and runs the statements of the
-// execution tool's SqlAzureAdapter. Every server name (its first label, from the login) has its own
-// set of databases, master among them.
+// execution tool's SqlAzureAdapter, and the Import/Export service of the data center LOCAL-1 (the
+// endpoint that the tool's App.config names) on localhost:14330. Every server name (its first
+// label) has its own set of databases, master among them.
 //
 // Usage: SqlAzure.exe USER PASSWORD [SERVER/DATABASE:EDITION:MAXSIZEGB ...]
 //   USER and PASSWORD are the one login that every server accepts.
@@ -21,7 +22,8 @@ namespace SqlAzure
             }
 
             new TdsServer(args[0], args[1]).Start(1433);
-            Console.WriteLine("SQL Azure stand-in listening on 127.0.0.1:1433.");
+            new ImportExportService(args[0], args[1]).Start("http://localhost:14330/DACWebService.svc/");
+            Console.WriteLine("SQL Azure stand-in listening on 127.0.0.1:1433 and localhost:14330.");
             Thread.Sleep(Timeout.Infinite);
         }
     }

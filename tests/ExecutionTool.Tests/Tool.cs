@@ -38,6 +38,23 @@ namespace ExecutionTool.Tests
             }
         }
 
+        /// <summary>
+        /// Loads a profile of the stand-ins' profile data file, as the tool does in that folder.
+        /// </summary>
+        public static ExecutionTool.Profile.Profile LoadStubProfile(string name)
+        {
+            string previous = System.Environment.CurrentDirectory;
+            System.Environment.CurrentDirectory = StubsFolder;
+            try
+            {
+                return ExecutionTool.Profile.ProfileFacade.LoadProfile(name);
+            }
+            finally
+            {
+                System.Environment.CurrentDirectory = previous;
+            }
+        }
+
         public static void SetupServiceLocator()
         {
             IUnityContainer container = new UnityContainer();
