@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using AdminTool;
@@ -14,11 +13,7 @@ namespace ExecutionTool.Tests
         [Fact]
         public void MainWindowSavesCopyDatabase()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string previous = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = folder;
-            try
+            Tool.InNewFolder(() =>
             {
                 ProfileFacade.SaveProfiles(new List<Profile.Profile> { NewProfile("First", true), NewProfile("Second", true) });
                 List<Profile.Profile> profiles = ProfileFacade.LoadProfiles();
@@ -34,12 +29,7 @@ namespace ExecutionTool.Tests
 
                 Assert.True(ProfileFacade.LoadProfile("First").Orchestration.CopyDatabase);
                 Assert.False(ProfileFacade.LoadProfile("Second").Orchestration.CopyDatabase);
-            }
-            finally
-            {
-                Environment.CurrentDirectory = previous;
-                Directory.Delete(folder, true);
-            }
+            });
         }
 
         private static Profile.Profile NewProfile(string name, bool copyDatabase)

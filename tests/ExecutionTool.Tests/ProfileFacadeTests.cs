@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using ExecutionTool.Profile;
 using Xunit;
 
@@ -11,11 +10,7 @@ namespace ExecutionTool.Tests
         [Fact]
         public void SaveAndLoadWithValidation()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string previous = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = folder;
-            try
+            Tool.InNewFolder(() =>
             {
                 Assert.False(ProfileFacade.ProfileDataExists());
                 var profile = new Profile.Profile
@@ -46,12 +41,7 @@ namespace ExecutionTool.Tests
                 profile.Name = "Nightly";
                 profile.Orchestration.VerifyExport = true;
                 Assert.Throws<ValidationException>(() => ProfileFacade.SaveProfiles(new List<Profile.Profile> { profile }));
-            }
-            finally
-            {
-                Environment.CurrentDirectory = previous;
-                Directory.Delete(folder, true);
-            }
+            });
         }
     }
 }

@@ -43,11 +43,33 @@ namespace ExecutionTool.Tests
         /// </summary>
         public static ExecutionTool.Profile.Profile LoadStubProfile(string name)
         {
-            string previous = System.Environment.CurrentDirectory;
-            System.Environment.CurrentDirectory = StubsFolder;
+            return InFolder(StubsFolder, () => ExecutionTool.Profile.ProfileFacade.LoadProfile(name));
+        }
+
+        /// <summary>
+        /// Runs an action with a new, empty current folder, which is deleted afterwards.
+        /// </summary>
+        public static void InNewFolder(System.Action action)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
             try
             {
-                return ExecutionTool.Profile.ProfileFacade.LoadProfile(name);
+                InFolder(folder, () => { action(); return 0; });
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        private static T InFolder<T>(string folder, System.Func<T> action)
+        {
+            string previous = System.Environment.CurrentDirectory;
+            System.Environment.CurrentDirectory = folder;
+            try
+            {
+                return action();
             }
             finally
             {
