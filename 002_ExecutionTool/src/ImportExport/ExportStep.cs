@@ -36,16 +36,12 @@ namespace ExecutionTool.ImportExport
 
 		protected override void AbortAction()
 		{
-			// The copy only exists to be exported, so it is dropped whatever becomes of the export.
-			if (this.copyDatabaseStepInfo != null)
-			{
-				this.sqlAzureAdapter.DeleteDatabase(this.Profile.Source, this.copyDatabaseStepInfo.TargetDatabaseName);
-			}
+			this.DropCopiedDatabase();
 		}
 
 		protected override void CleanupAction()
 		{
-			AbortAction();
+			this.DropCopiedDatabase();
 		}
 
 		protected override void OnFinished()
@@ -61,7 +57,7 @@ namespace ExecutionTool.ImportExport
 			};
 			this.storageAdapter.SetMetadata(this.Profile.TargetAzureStorage, this.exportStepInfo.BlobAddress, metadata);
 
-			AbortAction();
+			this.DropCopiedDatabase();
 
 			base.OnFinished();
 		}
@@ -131,6 +127,17 @@ namespace ExecutionTool.ImportExport
 
 			this.exportStepInfo = new ExportStepInfo(statusTrackId, blobAddress, 0, info);
 			return this.exportStepInfo;
+		}
+
+		/// <summary>
+		/// The copy only exists to be exported, so it is dropped whatever becomes of the export.
+		/// </summary>
+		private void DropCopiedDatabase()
+		{
+			if (this.copyDatabaseStepInfo != null)
+			{
+				this.sqlAzureAdapter.DeleteDatabase(this.Profile.Source, this.copyDatabaseStepInfo.TargetDatabaseName);
+			}
 		}
 	}
 }
