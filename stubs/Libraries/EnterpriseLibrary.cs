@@ -17,10 +17,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Common.Configuration
     {
         public ConfigurationElementTypeAttribute(Type configurationType)
         {
-            this.ConfigurationType = configurationType;
         }
-
-        public Type ConfigurationType { get; private set; }
     }
 }
 
@@ -51,11 +48,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
 
         public ICollection<string> Categories { get; set; }
 
-        public int EventId { get; set; }
-
         public string Message { get; set; }
-
-        public int Priority { get; set; }
 
         public TraceEventType Severity { get; set; }
 
@@ -108,8 +101,6 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
             {
                 Message = message == null ? null : message.ToString(),
                 Categories = categories.ToList(),
-                Priority = priority,
-                EventId = eventId,
                 Severity = severity
             };
 

@@ -6,8 +6,6 @@ namespace Microsoft.Practices.ServiceLocation
 {
     public interface IServiceLocator
     {
-        object GetInstance(Type serviceType);
-
         TService GetInstance<TService>();
     }
 

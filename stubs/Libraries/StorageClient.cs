@@ -27,7 +27,6 @@ namespace Microsoft.WindowsAzure.StorageClient
 {
     public enum StorageErrorCode
     {
-        None,
         ResourceNotFound,
         ServiceError
     }

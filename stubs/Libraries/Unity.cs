@@ -73,11 +73,6 @@ namespace Microsoft.Practices.Unity
             this.container = container;
         }
 
-        public object GetInstance(Type serviceType)
-        {
-            return this.container.Resolve(serviceType);
-        }
-
         public TService GetInstance<TService>()
         {
             return (TService)this.container.Resolve(typeof(TService));
