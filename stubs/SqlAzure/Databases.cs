@@ -121,11 +121,11 @@ namespace SqlAzure
 
                 string text = sql.Trim();
                 Match match;
-                if ((match = Matches(text, @"^select database_id, name, state_desc from sys\.databases(?: where name like " + string.Format(Literal, "pattern") + ")?$")).Success)
+                if ((match = Matches(text, @"^select database_id, name, state_desc from sys\.databases(?: where name = " + string.Format(Literal, "name") + ")?$")).Success)
                 {
                     var table = new Table("database_id:int", "name:nvarchar", "state_desc:nvarchar");
-                    Regex like = match.Groups["pattern"].Success ? LikePattern(Unquote(match, "pattern", "'")) : null;
-                    foreach (Database database in databases.Values.Where(d => like == null || like.IsMatch(d.Name)))
+                    string name = match.Groups["name"].Success ? Unquote(match, "name", "'") : null;
+                    foreach (Database database in databases.Values.Where(d => name == null || string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase)))
                     {
                         table.Rows.Add(new object[] { database.Id, database.Name, database.State });
                     }
@@ -220,12 +220,6 @@ namespace SqlAzure
             }
 
             return databases;
-        }
-
-        private static Regex LikePattern(string pattern)
-        {
-            string regex = Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".");
-            return new Regex("^" + regex + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
 
         private static Match Matches(string text, string pattern)

@@ -15,8 +15,9 @@ namespace ExecutionTool.Tests
         {
             Tool.SetupServiceLocator();
 
-            // Start only once; abort only while running.
-            var step = new HeartbeatStep(() => 0);
+            // Start only once; abort only while running, and abort stops the heartbeat.
+            int calls = 0;
+            var step = new HeartbeatStep(() => { calls++; return 0; });
             Assert.Throws<InvalidOperationException>(() => step.Abort());
             step.Start();
             Assert.Equal(StepState.Running, step.StepState);
@@ -24,9 +25,12 @@ namespace ExecutionTool.Tests
             step.Abort();
             Assert.Equal(StepState.Aborted, step.StepState);
             Assert.Throws<InvalidOperationException>(() => step.Abort());
+            int callsAtAbort = calls;
+            Thread.Sleep(800);
+            Assert.Equal(callsAtAbort, calls);
 
             // A StepFaultException in the heartbeat faults the step at once.
-            int calls = 0;
+            calls = 0;
             step = new HeartbeatStep(() => { calls++; throw new StepFaultException("gone", StepType.Export, 21); });
             FaultedEventArgs faulted = step.RunUntilFaulted();
             Assert.Equal(1, calls);

@@ -84,6 +84,8 @@ namespace ExecutionTool.Common
 
             // write the ADS
             uint stream_handle = CreateFile(file + ":" + stream, GENERIC_WRITE, FILE_SHARE_WRITE, IntPtr.Zero, CREATE_ALWAYS, 0, IntPtr.Zero);
+            if (stream_handle == uint.MaxValue)
+                throw new Win32Exception(Marshal.GetLastWin32Error());
             bool writeFile = WriteFile(stream_handle, bytes, (uint)bytes.Length, ref bytesWritten, IntPtr.Zero);
             CloseHandle(stream_handle);
 

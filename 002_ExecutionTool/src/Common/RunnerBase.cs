@@ -115,6 +115,7 @@ namespace ExecutionTool.Common
             this.steps.Add(step);
             info = step.Start();
             stepCompletionEvent.WaitOne();
+            stepCompletionEvent.Dispose();
 
             // A step that fires Finished, or fires no fault, returns normally. A
             // StepFaultException is rethrown as it is; other faults are wrapped, with code 50 when

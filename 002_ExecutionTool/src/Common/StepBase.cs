@@ -44,6 +44,7 @@ namespace ExecutionTool.Common
         private readonly bool timerBasedProgressCheck;
         private double progress;
         private int progressHeartbeatUnexpectedExceptionCount;
+        private readonly object progressHeartbeatLock = new object();
 
         protected StepBase(Profile.Profile profile, bool timerBasedProgressCheck, LogWriter logger, double? progressHeartbeatInterval = null)
         {
@@ -116,6 +117,11 @@ namespace ExecutionTool.Common
                 // cannot move the step to Finished.
                 this.StepState = StepState.Aborted;
                 this.AbortAction();
+                if (this.ProgressHeartbeatTimer != null)
+                {
+                    // Disposing stops further heartbeats on the aborted step.
+                    this.ProgressHeartbeatTimer.Dispose();
+                }
                 Helper.LogInformation(this.Logger, string.Format("Aborted step [{0}].", this.GetType().Name), 0);
             }
             catch (Exception ex)
@@ -170,10 +176,11 @@ namespace ExecutionTool.Common
         #region Others
         protected virtual void OnFaulted(Exception ex, FaultedLocation fa, int errorCode = 0)
         {
-            // Faulting is ignored unless the step is Running or Aborted, so a step that has
-            // already ended never faults twice.
+            // Faulting is ignored unless the step is Running or Aborted, or Finished when a Finished
+            // handler failed, so a step never faults twice.
             if (this.StepState != StepState.Running
-                && this.StepState != StepState.Aborted)
+                && this.StepState != StepState.Aborted
+                && (this.StepState != StepState.Finished || fa != FaultedLocation.OnFinished))
             {
                 return;
             }
@@ -221,6 +228,12 @@ namespace ExecutionTool.Common
 
         private void OnProgressHeartbeatTimerOnElapsed(object o, ElapsedEventArgs e)
         {
+            // A tick that comes while the previous heartbeat still runs is skipped.
+            if (!System.Threading.Monitor.TryEnter(this.progressHeartbeatLock))
+            {
+                return;
+            }
+
             double tempProgress;
             try
             {
@@ -270,6 +283,10 @@ namespace ExecutionTool.Common
                 }
 
                 return;
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(this.progressHeartbeatLock);
             }
         }
 

@@ -46,10 +46,10 @@ namespace ExecutionTool.CopyDatabase
 		{
 			// The copy gets a random GUID name, so a rerun never collides with an earlier copy.
 			string targetDbname = Guid.NewGuid().ToString("D");
-			this.adapter.StartCopyDatabase(this.Profile.Source, targetDbname);
-			// The edition and max size are read from the source, not from the copy, which may not
-			// exist yet.
+			// The edition and max size are read from the source, not from the copy, which does not
+			// exist yet; read first, so a failure here leaves no copy behind.
 			SqlAzureDatabaseInfo editionCapInfo = this.adapter.GetDatabaseInfo(this.Profile.Source, null);
+			this.adapter.StartCopyDatabase(this.Profile.Source, targetDbname);
 			// Stored before returning so AbortAction and the heartbeat can reach the copy. If
 			// StartCopyDatabase throws, the field stays null and abort deletes nothing.
 			this.copyDatabaseStepInfo = new CopyDatabaseStepInfo(editionCapInfo, targetDbname);

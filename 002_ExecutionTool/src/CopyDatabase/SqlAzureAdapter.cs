@@ -51,11 +51,7 @@ select @edition as Edition, @maxSizeInBytes as MaxSizeInBytes, @actualSizeInMb a
 
         private const string SystemDatabaseViewAllTemplate = @"select database_id, name, state_desc from sys.databases";
 
-        /// <summary>
-        /// The name is used as a LIKE pattern, so '%' or '_' in a database name act as wildcards
-        /// and may match other databases.
-        /// </summary>
-        private const string SystemDatabaseViewTemplate = @"select database_id, name, state_desc from sys.databases where name like '{0}'";
+        private const string SystemDatabaseViewTemplate = @"select database_id, name, state_desc from sys.databases where name = '{0}'";
 
         private readonly LogWriter logger;
 
@@ -354,8 +350,8 @@ select @edition as Edition, @maxSizeInBytes as MaxSizeInBytes, @actualSizeInMb a
 
             string commandText = string.Format(RenameDatabaseTemplate, EscapeIdentifier(tempDatabaseName), EscapeIdentifier(databaseName));
 
-            // A failed rename is logged with code 13 and swallowed, so the temporary name may
-            // remain after this returns.
+            // A failed rename is logged with code 13 and thrown, so the caller never takes the
+            // temporary name for the new one.
             ExecuteNonQueryCommand(
                 sourceSqlAzureLocation, 
                 MasterDatabaseName, 
@@ -371,7 +367,7 @@ select @edition as Edition, @maxSizeInBytes as MaxSizeInBytes, @actualSizeInMb a
                                 sourceSqlAzureLocation.ServerName, 
                                 ex), 
                             13);
-                        return 0;
+                        throw new StepFaultException("Failed to rename the database.", StepType.ImportRestore, 13, ex);
                     });
 
             Helper.LogVerbose(
