@@ -160,8 +160,6 @@ namespace ExecutionTool.Common
             }
 
             var productId = regKeyModifyDate.GetValue("ProductId").ToString();
-            regKeyModifyDate.Dispose();
-            regKeyHkml.Dispose();
             var salt = System.Text.Encoding.Unicode.GetBytes(productId);
             var saltText = System.Text.Encoding.Unicode.GetBytes("Hey, this is not the secret!");
             var useThis = new PasswordDeriveBytes(salt, saltText);
